@@ -2,8 +2,9 @@ using System.Diagnostics;
 using System.Text;
 using Xunit;
 
-// A temporary install root holding a copy of a built exe, run under mono as a user runs it. Each release's node.exe
-// is a shell script that appends how it was started to calls.log and exits with the code that the test asks for.
+// A temporary install root holding a copy of a built exe and a current.txt naming release A, run under mono as a
+// user runs it. Each release's node.exe is a shell script that appends how it was started to calls.log and exits
+// with the code that the test asks for.
 sealed class Install : IDisposable
 {
     public static readonly string A = new string('a', 64), B = new string('b', 64);
@@ -16,6 +17,7 @@ sealed class Install : IDisposable
         exe = Path.Combine(Root, name + ".exe");
         string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../..", part, "bin", config, "net48", name + ".exe"), exe);
+        Current(A);
     }
 
     public string[] Calls => File.Exists(Path.Combine(Root, "calls.log")) ? File.ReadAllLines(Path.Combine(Root, "calls.log")) : [];
