@@ -10,17 +10,18 @@ sealed class Install : IDisposable
     public static readonly string A = new string('a', 64), B = new string('b', 64);
     public readonly string Root = Directory.CreateTempSubdirectory().FullName;
     public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
-    readonly string exe;
+    readonly string exe, log;
 
     public Install(string part, string name)
     {
         exe = Path.Combine(Root, name + ".exe");
+        log = Path.Combine(Root, "calls.log");
         string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../..", part, "bin", config, "net48", name + ".exe"), exe);
         Current(A);
     }
 
-    public string[] Calls => File.Exists(Path.Combine(Root, "calls.log")) ? File.ReadAllLines(Path.Combine(Root, "calls.log")) : [];
+    public string[] Calls => File.Exists(log) ? File.ReadAllLines(log) : [];
 
     public void Current(string id) => File.WriteAllText(Path.Combine(Root, "current.txt"), id + "\n");
 
@@ -30,7 +31,7 @@ sealed class Install : IDisposable
         Directory.CreateDirectory(release);
         File.WriteAllText(Path.Combine(release, ".payload-id"), payload ?? id);
         File.WriteAllText(node, "#!/bin/sh\necho \"$*|$PWD|$LANSAVEX_DATA_DIR|$LANSAVEX_INSTALL_ROOT|$LANSAVEX_APP_ROOT|${PATH%%;*}|" +
-            "${NODE_OPTIONS-none}|$LANSAVEX_CENTER_SUPERVISED|$LANSAVEX_ENTERPRISE_DATA\" >> " + Root + "/calls.log\n" + then + "\nexit " + code + "\n");
+            "${NODE_OPTIONS-none}|$LANSAVEX_CENTER_SUPERVISED|$LANSAVEX_ENTERPRISE_DATA\" >> " + log + "\n" + then + "\nexit " + code + "\n");
         File.SetUnixFileMode(node, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return release;
     }
