@@ -12,12 +12,12 @@ sealed class Install : IDisposable
     public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
     readonly string exe, log;
 
-    public Install(string part, string name)
+    public Install(string name)
     {
         exe = Path.Combine(Root, name + ".exe");
         log = Path.Combine(Root, "calls.log");
         string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../..", part, "bin", config, "net48", name + ".exe"), exe);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../..", name, "bin", config, "net48", name + ".exe"), exe);
         Current(A);
     }
 

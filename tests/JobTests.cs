@@ -7,7 +7,7 @@ public class JobTests
     [Fact]
     public void Job1_LauncherStartsCurrentRelease()
     {
-        using Install install = new Install("001_part", "IxleRex");
+        using Install install = new Install("IxleRex");
         string release = install.Release(Install.A, 0);
         install.Env["NODE_OPTIONS"] = "--no-warnings";
         Assert.Equal(0, install.Run().Code);
@@ -22,7 +22,7 @@ public class JobTests
     [Fact]
     public void Job2_LauncherReportsFailedStartInMessageBox()
     {
-        using Install install = new Install("001_part", "IxleRex");
+        using Install install = new Install("IxleRex");
         install.Release(Install.A, 2);
         BoxThenExit1(install);
         install.Release(Install.A, 0, payload: Install.B);
@@ -42,7 +42,7 @@ public class JobTests
     [Fact]
     public void Job3_CenterRunsServiceAndReturnsItsCode()
     {
-        using Install install = new Install("002_part", "EnterpriseCenter");
+        using Install install = new Install("EnterpriseCenter");
         string release = install.Release(Install.A, 3);
         install.Env["NODE_OPTIONS"] = "--no-warnings";
         Assert.Equal(3, install.Run().Code);
@@ -55,7 +55,7 @@ public class JobTests
     [Fact]
     public void Job4_CenterPassesSetupOnAndNeverRestarts()
     {
-        using Install install = new Install("002_part", "EnterpriseCenter");
+        using Install install = new Install("EnterpriseCenter");
         install.Release(Install.A, 78, $"echo {Install.B} > {install.Root}/current.txt");
         install.Release(Install.B, 0);
         Assert.Equal(78, install.Run("--setup").Code);
@@ -66,7 +66,7 @@ public class JobTests
     public void Job5_CenterRestartsOnlyIntoAnUpdatedRelease()
     {
         // The first release names the second in current.txt and exits 78; the second exits 78 with it unchanged.
-        using Install install = new Install("002_part", "EnterpriseCenter");
+        using Install install = new Install("EnterpriseCenter");
         string first = install.Release(Install.A, 78, $"echo {Install.B} > {install.Root}/current.txt");
         string second = install.Release(Install.B, 78);
         Assert.Equal(78, install.Run().Code);
@@ -76,7 +76,7 @@ public class JobTests
     [Fact]
     public void Job6_CenterRefusesWrongUseAndBadInstallRecord()
     {
-        using Install install = new Install("002_part", "EnterpriseCenter");
+        using Install install = new Install("EnterpriseCenter");
         install.Release(Install.A, 0, payload: Install.B);
         string usage = "运行 EnterpriseCenter.exe 启动企业中心，加 --setup 开通首位管理员。\n";
         Assert.Equal((1, usage), install.Run("--start"));
